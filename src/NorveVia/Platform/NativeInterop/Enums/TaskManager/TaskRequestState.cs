@@ -1,0 +1,8 @@
+namespace NorveVia.Platform.NativeInterop.Enums.TaskManager;
+
+public enum TaskRequestState
+{
+    Run,
+    Break,
+    Holded,
+}

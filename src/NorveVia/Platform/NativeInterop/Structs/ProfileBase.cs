@@ -1,0 +1,9 @@
+using NorveVia.UI.Framework.Eka.NativeStructs;
+
+namespace NorveVia.Platform.NativeInterop.Structs;
+
+public class ProfileBase : IUnknownStruct
+{
+    public string name;
+    public int state;
+}
