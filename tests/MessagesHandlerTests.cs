@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using System.Threading.Tasks;
 using NorveVia.Platform.NativeInterop;
 using NorveVia.Platform.NativeInterop.Structs;
 using NorveVia.Pure.RestoreTool.InteropLayer.Settings;
@@ -57,13 +56,15 @@ public class MessagesHandlerTests
         var identifiers = new[] { PM_MT_PROFILE_STATE_CHANGED, PM_MT_PROFILE_CREATED, PM_MT_PROFILE_DELETED, PM_MT_PROFILE_MODIFIED, PM_MT_PROFILE_SETTINGS_MODIFIED };
         var sent = identifiers.ToDictionary(id => id, id => new ProfileBase { name = "Backup$1", state = (int)id });
 
-        Task.Run(() =>
+        var engineThread = new Thread(() =>
         {
             foreach (var pair in sent)
             {
                 _engine.SendMessage(TaskManagerClass, pair.Key, pair.Value, false);
             }
-        }).Wait();
+        });
+        engineThread.Start();
+        engineThread.Join();
 
         Assert.True(PumpUntil(() => _received.Count == identifiers.Length));
         foreach (var (tag, args, thread) in _received)
