@@ -26,7 +26,7 @@ helper.StatisticsChanged += (sender, args) =>
     Console.WriteLine($"statistics: {helper.Statistics.FilesProcessed}/{helper.Statistics.TotalFiles} files, {helper.Statistics.Completion}%");
 helper.SettingsModified += (sender, args) => Console.WriteLine("settings modified");
 
-Console.WriteLine($"{"Backup$1"} state: {helper.State}");
+Console.WriteLine($"Backup$1 state: {helper.State}");
 helper.Start();
 PumpUntil(() => helper.State.IsFinished());
 var statistics = helper.Statistics;
