@@ -11,11 +11,6 @@ public static class StructExtensions
     /// </summary>
     public static IUnknownStruct DeepCopyStruct(this IUnknownStruct source)
     {
-        if (source is null)
-        {
-            return null;
-        }
-
         var copy = (IUnknownStruct)Activator.CreateInstance(source.GetType());
         foreach (var field in source.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public))
         {

@@ -40,7 +40,7 @@ public static class WeakEventHandlerFactory
             var target = _target.Target;
             if (target is null)
             {
-                _unregister?.Invoke(Wrapper);
+                _unregister(Wrapper);
                 return;
             }
 
