@@ -62,6 +62,7 @@ public sealed class ProfileHelper
         var profileBase = _taskManager.GetProfileInfo<ProfileBase>(_profileName, profileNativeName);
         State = (ProfileState)profileBase.state;
         TraceInfo("State={0}", "ctor", State);
+        UpdateStatisticsTimerState();
     }
 
     /// <summary>

@@ -68,6 +68,7 @@ public sealed class StructSerializer : StructSerializerBase
             return type.IsValueType
                    && !type.IsPrimitive
                    && type.Namespace != null
+                   && type.Namespace != "System"
                    && !type.Namespace.StartsWith("System.")
                    && !type.IsEnum;
 #pragma warning restore S4040 // Strings should be compared using an explicit StringComparison
@@ -80,15 +81,14 @@ public sealed class StructSerializer : StructSerializerBase
         private static string SerializeCore<T>(T t)
         {
             var result = new StringBuilder();
-            // GetFields uses typeof(T); in the nested call T is object, so nested values get no
-            // public members and serialize as empty tags.
-            var fields = typeof(T).GetFields(BindingFlags.Instance | BindingFlags.Public);
+            // The runtime type, since in the nested call T is object.
+            var fields = t.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public);
             foreach (var fieldInfo in fields)
             {
                 result.Append(SerializeValue(fieldInfo.FieldType, fieldInfo.GetValue(t), fieldInfo.Name));
             }
 
-            var properties = typeof(T).GetProperties(BindingFlags.Instance | BindingFlags.Public);
+            var properties = t.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public);
             foreach (var propertyInfo in properties)
             {
                 result.Append(SerializeValue(propertyInfo.PropertyType, propertyInfo.GetValue(t), propertyInfo.Name));
@@ -99,9 +99,8 @@ public sealed class StructSerializer : StructSerializerBase
 
         private static string SerializeValue(Type fieldType, object fieldValue, string fieldName)
         {
-            // Every value type, custom structs included, matches this branch and is written with
-            // ToString, so the custom-struct test below only sees classes.
-            if (fieldType.IsPrimitive || fieldType == typeof(string) || fieldType.IsEnum || fieldType.IsValueType)
+            // Value types other than custom structs are written with ToString.
+            if (fieldType.IsPrimitive || fieldType == typeof(string) || fieldType.IsEnum || (fieldType.IsValueType && !IsCustomValueType(fieldType)))
             {
                 return $"<{fieldName}>{fieldValue}</{fieldName}>";
             }

@@ -114,10 +114,12 @@ public class MessagesHandlerTests
         handler.SetTypedDecider<ProfileBase>("passes on", RequestResult.NoDeciders, TaskManagerClass, PM_MT_PROFILE_STATE_CHANGED);
         handler.SetTypedDecider<ProfileBase>("times out", RequestResult.Timeout, TaskManagerClass, null);
         handler.SetAction("untyped", null, PM_MT_PROFILE_STATE_CHANGED);
+        // The profile-qualified filters are the strictest, so their deciders come first.
+        handler.SetTypedDecider<ProfileBase>("backup passes on", RequestResult.NoDeciders, TaskManagerClass, null, ProfileName.Backup);
 
         Assert.Equal(PragueErrorCode.EVS_S_MESSAGE_TIMEOUT, Ask(PM_MT_PROFILE_STATE_CHANGED));
         Pump(0.2);
-        Assert.Equal(new[] { "passes on", "times out" }, _hits);
+        Assert.Equal(new[] { "backup passes on", "passes on", "times out" }, _hits);
     }
 
     [Fact]
@@ -216,8 +218,8 @@ public class MessagesHandlerTests
         public void SetTypedAction<T>(string tag, PragueMessageClass? messageClass, PragueMessageIdentifier? identifier) where T : class, IUnknownStruct =>
             SetDecider<T>(new MessageFilter(messageClass, identifier), message => _test._hits.Add(tag));
 
-        public void SetTypedDecider<T>(string tag, RequestResult result, PragueMessageClass? messageClass, PragueMessageIdentifier? identifier) where T : class, IUnknownStruct =>
-            SetDecider<T>(new MessageFilter(messageClass, identifier), message =>
+        public void SetTypedDecider<T>(string tag, RequestResult result, PragueMessageClass? messageClass, PragueMessageIdentifier? identifier, ProfileName? profileName = null) where T : class, IUnknownStruct =>
+            SetDecider<T>(new MessageFilter(messageClass, identifier, profileName), message =>
             {
                 _test._hits.Add(tag);
                 return result;

@@ -113,6 +113,14 @@ public class ProfileHelperTests
         var afterRun = _statisticsChanges;
         Pump(2.5);
         Assert.Equal(afterRun, _statisticsChanges);
+
+        // A helper made for a profile that already runs polls without waiting for a state change.
+        helper.Start();
+        Assert.True(PumpUntil(() => helper.State == DC_TM_PROFILE_STATE_STARTING));
+        var polls = 0;
+        var late = CreateHelper();
+        late.StatisticsChanged += (sender, args) => polls++;
+        Assert.True(PumpUntil(() => polls > 0, 3));
     }
 
     [Fact]

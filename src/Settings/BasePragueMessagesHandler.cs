@@ -49,7 +49,7 @@ namespace NorveVia.Pure.RestoreTool.InteropLayer.Settings
 				{
 					// Deciders are copied under the lock and called outside it, so a decider can
 					// register handlers without deadlocking. The order follows the filters, from
-					// class+identifier first to the profile-qualified ones last.
+					// the profile-qualified ones first to class+identifier, class and identifier.
 					deciders = filters.SelectMany(_deciders.GetValues).ToArray();
 				}
 
@@ -115,7 +115,7 @@ namespace NorveVia.Pure.RestoreTool.InteropLayer.Settings
 				// profile name + message class + message identifier (this is most strict filter)
 				// profile name + message class
 				// profile name + message identifier
-				filters = filters.Concat(filters.Select(filter => filter.AddProfileName(profileName))).ToArray();
+				filters = filters.Select(filter => filter.AddProfileName(profileName)).Concat(filters).ToArray();
 
 			return filters;
 		}
