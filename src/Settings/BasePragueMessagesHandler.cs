@@ -219,7 +219,7 @@ namespace NorveVia.Pure.RestoreTool.InteropLayer.Settings
 			{
 				// Example: a decider that returns Abandoned sets EVS_S_SKIP_MESSAGE. That value
 				// differs from the sentinel, so no later decider runs.
-				message.ErrorCode = ConverResultToErrorCode(handler(payload));
+				message.ErrorCode = ConvertResultToErrorCode(handler(payload));
 			}
 			else
 			{
@@ -227,7 +227,7 @@ namespace NorveVia.Pure.RestoreTool.InteropLayer.Settings
 			}
 		}
 
-		private static PragueErrorCode ConverResultToErrorCode(RequestResult result)
+		private static PragueErrorCode ConvertResultToErrorCode(RequestResult result)
 		{
 			switch (result)
 			{
