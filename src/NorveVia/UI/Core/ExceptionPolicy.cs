@@ -71,7 +71,7 @@ namespace NorveVia.UI.Core
         private static IExceptionSignaturesConfig _config;
 
         private static readonly ComponentTracer Tracer = ComponentTracer.Get(CoreTraceComponents.Exception);
-        private static readonly Lazy<BsodOnExceptionDesider> _bsodDecider = new Lazy<BsodOnExceptionDesider>(() => new BsodOnExceptionDesider());
+        private static readonly Lazy<BsodOnExceptionDecider> _bsodDecider = new Lazy<BsodOnExceptionDecider>(() => new BsodOnExceptionDecider());
 
         private enum ExceptionDumpedState
         {
@@ -369,7 +369,7 @@ namespace NorveVia.UI.Core
             }
 
             // Terminate during system shutting down.
-            if (exception is COMException && (exception as COMException).ErrorCode == unchecked((int)0x8007045B))
+            if (exception is COMException comException && comException.ErrorCode == unchecked((int)0x8007045B))
             {
                 Environment.FailFast("A system shutdown is in progress.", exception);
             }
@@ -400,7 +400,7 @@ namespace NorveVia.UI.Core
                 // The dump needs the exception pointers of the throw currently being dispatched.
                 // They are read here, inside the handler, because they are not available once it
                 // returns.
-                DumpWriterDll.WriteFullDumpEx((IntPtr)Marshal.GetExceptionPointers().ToInt64());
+                DumpWriterDll.WriteFullDumpEx(Marshal.GetExceptionPointers());
 
                 // In non-release builds any dumped first-chance exception ends the process. In
                 // release builds only critical ones do.
@@ -660,7 +660,7 @@ namespace NorveVia.UI.Core
             }
         }
 
-        private sealed class BsodOnExceptionDesider : BsodDesider
+        private sealed class BsodOnExceptionDecider : BsodDesider
         {
 
             protected override string[][] BsodStackTopSignatures { get; set; }
