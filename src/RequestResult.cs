@@ -6,7 +6,7 @@ namespace NorveVia.Pure.RestoreTool.InteropLayer
   public enum RequestResult
   {
     /// <summary>
-    /// 请求已经被处理
+    /// The request has been handled.
     /// </summary>
     Decided,
 
@@ -16,7 +16,7 @@ namespace NorveVia.Pure.RestoreTool.InteropLayer
     Cancelled,
 
     /// <summary>
-    /// 请求超时了
+    /// The request timed out.
     /// </summary>
     Timeout,
 
